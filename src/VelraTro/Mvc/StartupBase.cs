@@ -70,7 +70,7 @@ namespace VelraTro.Mvc
             _isMvc = isMvc;
             _isEnableCors = isEnableCors;
 
-            // Stored only; nothing in this class reads these types.
+            // Registered per request by ConfigureServices, through AddWebApi.
             _dbHelpTypes = dbHelpTypes;
 
             InternalApp.Configuration = configuration;
@@ -78,6 +78,25 @@ namespace VelraTro.Mvc
         #endregion
 
         #region Virtual Methods
+
+        /// <summary>
+        /// Registers the Web API services; the collection is kept for ConfigureContainer.
+        /// </summary>
+        /// <param name="services"></param>
+        public virtual void ConfigureServices(IServiceCollection services)
+        {
+            _services = services;
+
+            // The buffered response stream writes through synchronously, and ReadBodyAsync copies
+            // the body synchronously, which Kestrel refuses by default.
+            services.Configure<KestrelServerOptions>(options => options.AllowSynchronousIO = true);
+
+            // UseWebApi requires the "Any" policy when CORS is on.
+            if (_isEnableCors)
+                services.AddCors(options => options.AddPolicy("Any", policy => policy.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+
+            services.AddWebApi<TUserId>(Configuration, _isMvc, _dbHelpTypes);
+        }
 
         /// <summary>
         /// Configure the HTTP request pipeline.

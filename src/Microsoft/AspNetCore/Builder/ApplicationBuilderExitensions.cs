@@ -1,4 +1,3 @@
-using VelraTro.Authentication.Security;
 using VelraTro.Common;
 using VelraTro.DataAccess;
 using VelraTro.Localization;
@@ -14,7 +13,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
-using VelraTro.Authorization;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.AspNetCore.Builder

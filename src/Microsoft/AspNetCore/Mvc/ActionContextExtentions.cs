@@ -240,6 +240,8 @@ namespace Microsoft.AspNetCore.Mvc
                         // Buffering lets the body be read here and read again by model binding;
                         // the reader leaves the stream open so it is not disposed.
                         context.Request.EnableBuffering();
+                        // Model binding may have read the body already, so reading starts at 0.
+                        context.Request.Body.Position = 0;
                         using var reader = new StreamReader(context.Request.Body, Encoding.UTF8, false, 1024, true);
                         json = (await reader.ReadToEndAsync().ConfigureAwait(false)).Trim();
                         if (context.Request.Body.CanSeek)
@@ -379,6 +381,7 @@ namespace Microsoft.AspNetCore.Mvc
                         if (!(context is null || context.HttpContext is null || context.HttpContext.Request is null || context.HttpContext.Request.Body is null))
                         {
                             context.HttpContext.Request.EnableBuffering();
+                            context.HttpContext.Request.Body.Position = 0;
                             using var reader = new StreamReader(context.HttpContext.Request.Body, Encoding.UTF8, false, 1024, true);
                             json = (await reader.ReadToEndAsync().ConfigureAwait(false)).Trim();
                             if (context.HttpContext.Request.Body.CanSeek)

@@ -30,7 +30,6 @@ namespace VelraTro.Mvc.Filters
         /// </summary>
         private const string _illegal = "非法请求";
 
-        private MvcOptions _mvcOptions;
         private AuthorizationPolicy _effectivePolicy;
         #endregion
 
@@ -130,7 +129,7 @@ namespace VelraTro.Mvc.Filters
             }
 
             // 路由允许匿名访问时跳出
-            if (HasAllowAnonymous(context.Filters))
+            if (HasAllowAnonymous(context))
             {
                 return;
             }
@@ -257,12 +256,9 @@ namespace VelraTro.Mvc.Filters
                 return _effectivePolicy;
 
             var policy = Policy;
-            if (_mvcOptions == null)
-                _mvcOptions = context.HttpContext.RequestServices.GetRequiredService<IOptions<MvcOptions>>().Value;
 
-            // When combining is enabled, only the filter chosen as effective evaluates; it merges
+            // Combining is always on: only the filter chosen as effective evaluates; it merges
             // the policies of every other AuthorizeFilter in the pipeline into its own.
-            if (_mvcOptions.AllowCombiningAuthorizeFilters)
             {
                 if (!context.IsEffectivePolicy<AuthorizeFilter>(this))
                     return null;
@@ -310,15 +306,16 @@ namespace VelraTro.Mvc.Filters
 
         /// <summary>
         /// An indexed loop over the filter list, returning true as soon as any anonymous marker is
-        /// found.
+        /// found; under endpoint routing [AllowAnonymous] is endpoint metadata, so that is read too.
         /// </summary>
-        private static bool HasAllowAnonymous(IList<IFilterMetadata> filters)
+        private static bool HasAllowAnonymous(AuthorizationFilterContext context)
         {
+            var filters = context.Filters;
             for (var i = 0; i < filters.Count; i++)
                 if (filters[i] is IAllowAnonymousFilter)
                     return true;
 
-            return false;
+            return context.HttpContext.GetEndpoint()?.Metadata.GetMetadata<IAllowAnonymous>() != null;
         }
         #endregion
     }

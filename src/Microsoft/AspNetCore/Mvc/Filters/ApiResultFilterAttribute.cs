@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using VelraTro.DataAccess;
 using VelraTro.Json;
-using VelraTro.Localization.Abstractions;
 using VelraTro.Model;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

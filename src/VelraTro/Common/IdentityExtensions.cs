@@ -1,0 +1,12 @@
+using System.Security.Claims;
+
+namespace VelraTro.Common
+{
+    public static class IdentityExtensions
+    {
+        /// <summary>
+        /// The NameIdentifier claim's value, or null.
+        /// </summary>
+        public static string GetUserId(this ClaimsIdentity identity) => identity.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+    }
+}
