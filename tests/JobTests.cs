@@ -1,0 +1,204 @@
+using System.Net;
+using System.Security.Claims;
+using System.Text.Json;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.DependencyInjection;
+using VelraTro.IdentityModel.Tokens;
+using VelraTro.Model;
+
+namespace VelraTro.Tests
+{
+    public sealed class DevelopmentApp : IAsyncLifetime
+    {
+        public ExampleApp App { get; private set; }
+
+        public async Task InitializeAsync() => App = await ExampleApp.StartAsync();
+
+        public async Task DisposeAsync() => await App.DisposeAsync();
+    }
+
+    /// <summary>
+    /// One test per job of the example, run as the README starts it (Development).
+    /// </summary>
+    public class JobTests : IClassFixture<DevelopmentApp>
+    {
+        private readonly ExampleApp _app;
+
+        public JobTests(DevelopmentApp fixture) => _app = fixture.App;
+
+        internal static string Message(JsonElement reply) => reply.GetProperty("message").GetString();
+
+        internal static int ErrorCode(JsonElement reply) => reply.GetProperty("errorCode").GetInt32();
+
+        private async Task<string> TokenAsync(string userId, string accountType) =>
+            (await _app.PostJsonAsync($"/api/account/token?userId={userId}&accountType={accountType}")).GetProperty("data").GetProperty("accessToken").GetString();
+
+        [Fact]
+        public async Task Job01_StartPrintsTheBannerServesDefaultFilesAndAllowsAnyOrigin()
+        {
+            var console = Console.Out;
+            var writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                await using var app = await ExampleApp.StartAsync();
+                Assert.Contains("示例软件 © 版权所有", writer.ToString());
+                Assert.Contains("<!DOCTYPE html>", await app.Client.GetStringAsync("/"));
+
+                var preflight = new HttpRequestMessage(HttpMethod.Options, "/api/values/int");
+                preflight.Headers.Add("Origin", "http://client.test");
+                preflight.Headers.Add("Access-Control-Request-Method", "GET");
+                var response = await app.Client.SendAsync(preflight);
+                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
+        public async Task Job02_PlainResultsComeBackInTheEnvelope()
+        {
+            var number = await _app.GetJsonAsync("/api/values/int");
+            Assert.Equal(0, ErrorCode(number));
+            Assert.True(number.GetProperty("isSuccessful").GetBoolean());
+            Assert.Equal(5, number.GetProperty("data").GetProperty("value").GetInt32());
+            Assert.Equal("/api/values/int", number.GetProperty("currentUri").GetString());
+
+            Assert.Equal(3, (await _app.GetJsonAsync("/api/values/list")).GetProperty("data").GetProperty("values").GetArrayLength());
+            var empty = await _app.GetJsonAsync("/api/values/empty");
+            Assert.Equal("暂无相关数据", Message(empty));
+            Assert.Equal(0, empty.GetProperty("data").GetProperty("values").GetArrayLength());
+            Assert.Equal(ApiResult.FailureCode, ErrorCode(await _app.GetJsonAsync("/api/values/bool?value=false")));
+            Assert.Equal(JsonValueKind.Null, (await _app.GetJsonAsync("/api/values/null")).GetProperty("data").GetProperty("value").ValueKind);
+            var exists = await _app.GetJsonAsync("/api/values/exists?value=true");
+            Assert.Equal("已存在", Message(exists));
+            Assert.True(exists.GetProperty("data").GetProperty("value").GetBoolean());
+        }
+
+        [Fact]
+        public async Task Job03_ExceptionsBecomeFailureEnvelopesInsideAndOutsideMvc()
+        {
+            var business = await _app.GetJsonAsync("/api/values/error?kind=business");
+            Assert.Equal((ApiResult.FailureCode, "余额不足"), (ErrorCode(business), Message(business)));
+            var unauthorized = await _app.GetJsonAsync("/api/values/error?kind=unauthorized");
+            Assert.Equal((ApiResult.UnauthorizedCode, "请先登录"), (ErrorCode(unauthorized), Message(unauthorized)));
+            Assert.Equal("内部错误", Message(await _app.GetJsonAsync("/api/values/error?kind=other")));
+
+            var outside = await _app.GetJsonAsync("/no/endpoint");
+            Assert.Equal((ApiResult.FailureCode, "MVC 之外的异常"), (ErrorCode(outside), Message(outside)));
+        }
+
+        [Fact]
+        public async Task Job04_InvalidInputGivesOneParameterErrorPerField()
+        {
+            var reply = await _app.PostJsonAsync("/api/values/model", "{\"age\":500}");
+            Assert.Equal(ApiResult.InvalidCode, ErrorCode(reply));
+            Assert.Equal("请检查填写的内容", Message(reply));
+            var fields = reply.GetProperty("data").EnumerateArray().ToDictionary(e => e.GetProperty("paramName").GetString(), e => e.GetProperty("errorMessages")[0].GetString());
+            Assert.Equal(new[] { "Age", "Name" }, fields.Keys.OrderBy(k => k));
+            Assert.Contains("required", fields["Name"]);
+        }
+
+        [Fact]
+        public async Task Job05_AuthorizationRefusesAnonymousAgentAndAccountType()
+        {
+            Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/api/account/me")));
+            Assert.Equal(0, ErrorCode(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "curl/8.0"))));
+            Assert.Equal("非法请求", Message(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "Mozilla/5.0"))));
+
+            var user = await TokenAsync("42", "user");
+            Assert.Equal("您权限不足", Message(await _app.GetJsonAsync("/api/account/admin", ("Authorization", "Bearer " + user))));
+            var admin = await TokenAsync("1", "admin");
+            Assert.Equal("管理员可见", (await _app.GetJsonAsync("/api/account/admin", ("Authorization", "Bearer " + admin))).GetProperty("data").GetProperty("value").GetString());
+        }
+
+        [Fact]
+        public async Task Job06_BearerTokenAuthenticatesLaterCallsUntilAlteredOrExpired()
+        {
+            var token = await TokenAsync("42", "user");
+            var me = (await _app.GetJsonAsync("/api/account/me?page=3", ("Authorization", "Bearer " + token), ("Referer", "http://client.test/page"))).GetProperty("data");
+            Assert.True(me.GetProperty("isAuthenticated").GetBoolean());
+            Assert.Equal("42", me.GetProperty("userId").GetString());
+            Assert.Equal("Bearer", me.GetProperty("scheme").GetString());
+            Assert.Equal("http://client.test/page", me.GetProperty("referer").GetString());
+            Assert.Equal(3, me.GetProperty("page").GetInt32());
+            Assert.NotEqual(Guid.Empty, me.GetProperty("requestBatchNo").GetGuid());
+
+            Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/api/account/me", ("Authorization", "Bearer " + token[..^4] + "AAAA"))));
+
+            var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "42") }, "Bearer");
+            var ticket = new AuthenticationTicket(new ClaimsPrincipal(identity), new AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(-1) }, "Bearer");
+            var expired = _app.Services.GetRequiredService<ISecurityTokenGenerate>().WriteToken(ticket);
+            Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/api/account/me", ("Authorization", "Bearer " + expired))));
+        }
+
+        [Fact]
+        public async Task Job08_RequestLogMasksSecretsAndUseDatabaseFillsTheDataAccessContext()
+        {
+            var token = await TokenAsync("42", "user");
+            var reply = await _app.GetJsonAsync("/api/values/database", ("Authorization", "Bearer " + token), ("Cookie", "session=secret-cookie"));
+            var data = reply.GetProperty("data");
+            Assert.Equal((1, true, "42"), (data.GetProperty("access").GetInt32(), data.GetProperty("useTransaction").GetBoolean(), data.GetProperty("userId").GetString()));
+
+            await _app.SeenAsync("/api/values/database");
+            var log = _app.Logs.Single(line => line.Contains("Api 请求日志") && line.Contains("\"action\": \"Database\""));
+            Assert.Contains("\"accessToken\": \"******\"", log);
+            Assert.DoesNotContain(token, log);
+            Assert.DoesNotContain("secret-cookie", log);
+
+            await _app.GetJsonAsync("/api/values/nolog");
+            await _app.SeenAsync("/api/values/nolog");
+            Assert.DoesNotContain(_app.Logs, line => line.Contains("\"action\": \"Nolog\""));
+
+            await _app.GetJsonAsync("/test/failed");
+            Assert.Equal("请求失败，请重试", Assert.IsType<FailException>((await _app.SeenAsync("/test/failed")).Exception).Message);
+        }
+
+        [Fact]
+        public async Task Job09_DiagnosticDataIsPublished()
+        {
+            await _app.GetJsonAsync("/api/values/diagnostic/7");
+            await _app.SeenAsync("/api/values/diagnostic/7");
+            var message = _app.Logs.Single(line => line.Contains("Published DiagnosticData") && line.Contains("\"ActionName\":\"Diagnostic\""));
+            Assert.Contains("\"ControllerName\":\"Values\"", message);
+            Assert.Contains("\"IpAddress\":\"127.0.0.1\"", message);
+        }
+
+        [Fact]
+        public async Task Job10_InterfaceMethodWithInterceptorIsCalledThroughDefaultInterceptor()
+        {
+            Assert.Equal("你好，a", (await _app.GetJsonAsync("/api/values/greet?name=a")).GetProperty("data").GetProperty("value").GetString());
+            Assert.Contains(_app.Logs, line => line.Contains("DefaultInterceptor: Example.Services.Greeter.Greet，耗时"));
+        }
+
+        [Fact]
+        public async Task Job11_RequestCultureSetsTheTextsAndSwaggerIsServed()
+        {
+            Assert.Equal("Request succeeded!", Message(await _app.GetJsonAsync("/api/values/int", ("Accept-Language", "en"))));
+            Assert.Equal("请求成功！", Message(await _app.GetJsonAsync("/api/values/int", ("Accept-Language", "zh-CN"))));
+            Assert.Contains("/api/values/int", await _app.Client.GetStringAsync("/swagger/v1/swagger.json"));
+        }
+
+        [Fact]
+        public async Task Job12_RequestHelpersAndTheRequestLogsData()
+        {
+            var reply = await _app.Client.PostAsync("/test/helpers", new StringContent("hello"));
+            var data = (await ExampleApp.ReadJsonAsync(reply)).GetProperty("data");
+            Assert.Equal("hello", data.GetProperty("body").GetString());
+            Assert.Equal((true, false, false, false), (data.GetProperty("development").GetBoolean(), data.GetProperty("production").GetBoolean(), data.GetProperty("staging").GetBoolean(), data.GetProperty("preview").GetBoolean()));
+            Assert.Equal(("test", true, 0), (data.GetProperty("route").GetString(), data.GetProperty("anonymous").GetBoolean(), data.GetProperty("database").GetInt32()));
+
+            await _app.PostJsonAsync("/api/values/model?case=log", "{\"name\":\"张三\",\"age\":30}");
+            await _app.SeenAsync("/api/values/model?case=log");
+            var log = _app.Logs.Single(line => line.Contains("\"action\": \"Model\"") && line.Contains("张三"));
+            Assert.Contains("\"name\": \"张三\"", log[..log.IndexOf("\"response\"")]);
+
+            // The [ApiController] reply is written without the formatter, so it is read back from the buffered response.
+            await _app.PostJsonAsync("/api/checked", "{}");
+            var readBack = (JsonElement)(await _app.SeenAsync("/api/checked")).Result;
+            Assert.Equal(ApiResult.InvalidCode, ErrorCode(readBack));
+        }
+    }
+}
