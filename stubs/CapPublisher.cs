@@ -15,6 +15,8 @@ namespace VelraTro.CAP
     /// </summary>
     public class LoggingCapPublisher : ICapPublisher
     {
+        private static readonly JsonSerializerOptions Options = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         private readonly ILogger<LoggingCapPublisher> _logger;
 
         public LoggingCapPublisher(ILogger<LoggingCapPublisher> logger)
@@ -25,7 +27,7 @@ namespace VelraTro.CAP
         public Task PublishAsync<T>(string name, T contentObj, string callbackName = null, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            _logger.LogInformation("Published {name}: {content}", name, JsonSerializer.Serialize(contentObj, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            _logger.LogInformation("Published {name}: {content}", name, JsonSerializer.Serialize(contentObj, Options));
             return Task.CompletedTask;
         }
     }

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.ComponentModel;
 using System.Globalization;
-using System.Text.Json;
 using VelraTro.Json;
 
 namespace System
@@ -14,7 +13,7 @@ namespace System
         /// <summary>
         /// The value as text in the given format; JSON uses the Web API reply shape, so 5 gives 5 and "a" gives "a" quoted.
         /// </summary>
-        public static string ToString(this object value, SerializerFormat format) => JsonSerializer.Serialize(value, Constant.WebApiSerializerOptions);
+        public static string ToString(this object value, SerializerFormat format) => value.ToString(Constant.WebApiSerializerOptions);
 
         /// <summary>
         /// Not null; a string also not blank; a sequence also not empty.

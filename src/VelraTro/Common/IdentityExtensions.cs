@@ -7,6 +7,6 @@ namespace VelraTro.Common
         /// <summary>
         /// The NameIdentifier claim's value, or null.
         /// </summary>
-        public static string GetUserId(this ClaimsIdentity identity) => identity.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        public static string GetUserId(this ClaimsIdentity identity) => identity.FindFirstValue(ClaimTypes.NameIdentifier);
     }
 }
