@@ -1,10 +1,17 @@
 using System.Net;
 using System.Security.Claims;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using VelraTro.IdentityModel.Tokens;
 using VelraTro.Model;
+using VelraTro.Mvc.Logger;
 
 namespace VelraTro.Tests
 {
@@ -50,6 +57,16 @@ namespace VelraTro.Tests
                 preflight.Headers.Add("Access-Control-Request-Method", "GET");
                 var response = await app.Client.SendAsync(preflight);
                 Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+                // The caller's routes given to UseWebApi are mapped.
+                var pipeline = new ApplicationBuilder(app.Services);
+                pipeline.UseWebApi(routes => routes.MapGet("custom", context => context.Response.WriteAsync("自定义路由")), false);
+                var http = new DefaultHttpContext { RequestServices = app.Services };
+                http.Request.Method = "GET";
+                http.Request.Path = "/custom";
+                http.Response.Body = new MemoryStream();
+                await pipeline.Build()(http);
+                Assert.Equal("自定义路由", Encoding.UTF8.GetString(((MemoryStream)http.Response.Body).ToArray()));
             }
             finally
             {
@@ -107,11 +124,16 @@ namespace VelraTro.Tests
             Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/api/account/me")));
             Assert.Equal(0, ErrorCode(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "curl/8.0"))));
             Assert.Equal("非法请求", Message(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "Mozilla/5.0"))));
+            Assert.Equal(0, ErrorCode(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "curl/8.0 (x86_64-pc-linux-gnu) libcurl/8.0"))));
 
             var user = await TokenAsync("42", "user");
             Assert.Equal("您权限不足", Message(await _app.GetJsonAsync("/api/account/admin", ("Authorization", "Bearer " + user))));
             var admin = await TokenAsync("1", "admin");
             Assert.Equal("管理员可见", (await _app.GetJsonAsync("/api/account/admin", ("Authorization", "Bearer " + admin))).GetProperty("data").GetProperty("value").GetString());
+
+            // A filter of the action's own, made from authorize data, combines with the global one.
+            Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/authorize-data")));
+            Assert.Equal(0, ErrorCode(await _app.GetJsonAsync("/authorize-data", ("Authorization", "Bearer " + user))));
         }
 
         [Fact]
@@ -154,6 +176,13 @@ namespace VelraTro.Tests
 
             await _app.GetJsonAsync("/test/failed");
             Assert.Equal("请求失败，请重试", Assert.IsType<FailException>((await _app.SeenAsync("/test/failed")).Exception).Message);
+
+            // An IPv6 caller is logged by its own address.
+            var http = new DefaultHttpContext { RequestServices = _app.Services };
+            http.Request.Scheme = "http";
+            http.Request.Host = new HostString("[::1]");
+            http.Connection.RemoteIpAddress = IPAddress.IPv6Loopback;
+            Assert.Contains("\"ip\": \"::1\"", new RequestLog(new ActionContext(http, new RouteData(), new ActionDescriptor())).ToString());
         }
 
         [Fact]
@@ -184,9 +213,9 @@ namespace VelraTro.Tests
         [Fact]
         public async Task Job12_RequestHelpersAndTheRequestLogsData()
         {
-            var reply = await _app.Client.PostAsync("/test/helpers", new StringContent("hello"));
+            var reply = await _app.Client.PostAsync("/test/helpers", new StringContent("{\"text\":\"hello\"}", Encoding.UTF8, "application/json"));
             var data = (await ExampleApp.ReadJsonAsync(reply)).GetProperty("data");
-            Assert.Equal("hello", data.GetProperty("body").GetString());
+            Assert.Equal("{\"text\":\"hello\"}", data.GetProperty("body").GetString());
             Assert.Equal((true, false, false, false), (data.GetProperty("development").GetBoolean(), data.GetProperty("production").GetBoolean(), data.GetProperty("staging").GetBoolean(), data.GetProperty("preview").GetBoolean()));
             Assert.Equal(("test", true, 0), (data.GetProperty("route").GetString(), data.GetProperty("anonymous").GetBoolean(), data.GetProperty("database").GetInt32()));
 
@@ -195,10 +224,26 @@ namespace VelraTro.Tests
             var log = _app.Logs.Single(line => line.Contains("\"action\": \"Model\"") && line.Contains("张三"));
             Assert.Contains("\"name\": \"张三\"", log[..log.IndexOf("\"response\"")]);
 
+            // A body too large to buffer in memory, a JSON body with no action parameter and route values are logged too.
+            var name = string.Concat(Enumerable.Repeat("李四", 10000));
+            await _app.PostJsonAsync("/api/values/model?case=large", "{\"name\":\"" + name + "\",\"age\":30}");
+            await _app.SeenAsync("/api/values/model?case=large");
+            log = _app.Logs.Single(line => line.Contains("\"action\": \"Model\"") && line.Contains("李四"));
+            Assert.Contains("\"name\": \"" + name, log[..log.IndexOf("\"response\"")]);
+            Assert.Contains("\"result\"", log);
+            await _app.SeenAsync("/test/helpers");
+            log = _app.Logs.Single(line => line.Contains("\"action\": \"Helpers\""));
+            Assert.Contains("\"text\": \"hello\"", log[..log.IndexOf("\"response\"")]);
+            await _app.GetJsonAsync("/test/null/int");
+            await _app.SeenAsync("/test/null/int");
+            log = _app.Logs.Single(line => line.Contains("\"controller\": \"Rules\"") && line.Contains("\"action\": \"Null\""));
+            Assert.Contains("\"kind\": \"int\"", log[..log.IndexOf("\"response\"")]);
+
             // The [ApiController] reply is written without the formatter, so it is read back from the buffered response.
             await _app.PostJsonAsync("/api/checked", "{}");
             var readBack = (JsonElement)(await _app.SeenAsync("/api/checked")).Result;
             Assert.Equal(ApiResult.InvalidCode, ErrorCode(readBack));
+            Assert.Contains("\"errorCode\": 400", _app.Logs.Single(line => line.Contains("\"controller\": \"Checked\"")));
         }
     }
 }

@@ -1,9 +1,13 @@
 using Example.Controllers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.DependencyInjection;
 using VelraTro.DataAccess;
 using VelraTro.Model;
+using VelraTro.Mvc.Filters;
 using VelraTro.WebApi.Filters;
 
 namespace VelraTro.Tests
@@ -49,22 +53,49 @@ namespace VelraTro.Tests
         public bool Failed() => false;
 
         [HttpPost("helpers")]
-        public async Task<object> Helpers() => new
+        public async Task<object> Helpers()
         {
-            Body = await Request.ReadBodyAsync(),
-            Development = HttpContext.IsDevelopment(),
-            Production = HttpContext.IsProduction(),
-            Staging = HttpContext.IsStaging(),
-            Preview = HttpContext.IsEnvironment("Preview"),
-            Route = ControllerContext.GetCustomAttribute<RouteAttribute>()?.Template,
-            Anonymous = ControllerContext.IsDefined<AllowAnonymousAttribute>(),
-            Database = ControllerContext.GetCustomAttributes<UseDatabaseAttribute>()?.Count()
-        };
+            // The body is read as the server's default allows: with no synchronous IO.
+            var bodyControl = HttpContext.Features.Get<IHttpBodyControlFeature>();
+            bodyControl.AllowSynchronousIO = false;
+            var body = await Request.ReadBodyAsync();
+            bodyControl.AllowSynchronousIO = true;
+            return new
+            {
+                Body = body,
+                Development = HttpContext.IsDevelopment(),
+                Production = HttpContext.IsProduction(),
+                Staging = HttpContext.IsStaging(),
+                Preview = HttpContext.IsEnvironment("Preview"),
+                Route = ControllerContext.GetCustomAttribute<RouteAttribute>()?.Template,
+                Anonymous = ControllerContext.IsDefined<AllowAnonymousAttribute>(),
+                Database = ControllerContext.GetCustomAttributes<UseDatabaseAttribute>()?.Count()
+            };
+        }
 
         public class PagedList : List<int>, IPagedList
         {
             public int TotalItemCount => Count;
         }
+    }
+
+    /// <summary>
+    /// Authorized by a filter of its own made from authorize data, beside the global one.
+    /// </summary>
+    [Route("authorize-data")]
+    public class AuthorizeDataController : ControllerBase
+    {
+        [HttpGet]
+        [AuthorizeDataFilter]
+        public int Get() => 1;
+    }
+
+    public class AuthorizeDataFilterAttribute : Attribute, IFilterFactory
+    {
+        public bool IsReusable => true;
+
+        public IFilterMetadata CreateInstance(IServiceProvider services) =>
+            new ApiAuthorizeAttribute(services.GetRequiredService<IAuthorizationPolicyProvider>(), new[] { new AuthorizeAttribute() });
     }
 
     [AllowAnonymous]

@@ -87,8 +87,8 @@ namespace VelraTro.Mvc
         {
             _services = services;
 
-            // The buffered response stream writes through synchronously, and ReadBodyAsync copies
-            // the body synchronously, which Kestrel refuses by default.
+            // The buffered response stream writes through synchronously, which Kestrel refuses by
+            // default.
             services.Configure<KestrelServerOptions>(options => options.AllowSynchronousIO = true);
 
             // UseWebApi requires the "Any" policy when CORS is on.

@@ -21,7 +21,7 @@ namespace Microsoft.AspNetCore.Builder
     {
         /// <summary>
         /// Pipeline order matters: localization, routing, CORS, authentication, authorization,
-        /// custom middleware, Swagger, endpoints. CORS and authorization need the endpoint chosen
+        /// custom middleware, Swagger, the caller's routes, endpoints. CORS and authorization need the endpoint chosen
         /// by routing, and custom middleware runs after the user is known.
         /// </summary>
         public static IApplicationBuilder UseWebApi(this IApplicationBuilder app, Action<IRouteBuilder> configureRoutes, bool isMvc, bool enableProductionSwagger = false, Action<IApplicationBuilder> addMiddleware = null, bool enableCors = false)
@@ -48,6 +48,10 @@ namespace Microsoft.AspNetCore.Builder
 
             // Swagger
             app.UseWebApiSwaggerUI(null, enableProductionSwagger);
+
+            // The caller's routes are tried before the endpoints.
+            if (configureRoutes != null)
+                app.UseRouter(configureRoutes);
 
             // MVC apps get the default {controller}/{action}/{id?} route for views; API apps map
             // only attribute-routed controllers. With CORS on, the same "Any" policy is also

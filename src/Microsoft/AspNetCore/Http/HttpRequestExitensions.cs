@@ -39,8 +39,8 @@ namespace Microsoft.AspNetCore.Http
 
                 using (var ms = new MemoryStream())
                 {
-                    // Reads synchronously; a server that disallows synchronous IO may throw here.
-                    request.Body.CopyTo(ms);
+                    // Reads asynchronously, so servers that disallow synchronous IO can read it too.
+                    await request.Body.CopyToAsync(ms);
                     result = encoding.GetString(ms.ToArray());
                 }
 

@@ -336,12 +336,9 @@ namespace Microsoft.AspNetCore.Mvc
             {
                 if (type is null)
                 {
-                    // Route data never sets the type, so it falls back to the action's return type
-                    // here.
-                    var actionDescriptor = context.GetService<WebCoreContext>()
-                        .ActionContext.ActionDescriptor as ControllerActionDescriptor;
-                    var returnType = actionDescriptor.MethodInfo.ReturnType;
-                    type = returnType;
+                    // Route data never sets the type, so it is read as T, as a body without an
+                    // action parameter is.
+                    type = typeof(T);
                 }
 
                 // Deserialization sits outside the try block, so malformed JSON throws to the
@@ -394,10 +391,10 @@ namespace Microsoft.AspNetCore.Mvc
                 else
                 {
                     // Route
-                    IDictionary<string, string> data = actionDescriptor.RouteValues.Where(
+                    IDictionary<string, string> data = context.RouteData.Values.Where(
                         item => !item.Key.Equals("action", StringComparison.OrdinalIgnoreCase)
                                     && !item.Key.Equals("controller", StringComparison.OrdinalIgnoreCase))
-                                .ToDictionary(item => item.Key, item => item.Value);
+                                .ToDictionary(item => item.Key, item => item.Value?.ToString());
 
 #pragma warning disable IDE0018 // 内联变量声明
                     ParameterDescriptor parameter = null;
@@ -459,11 +456,9 @@ namespace Microsoft.AspNetCore.Mvc
             {
                 if (type is null)
                 {
-                    // Cast without a check, so an object- or array-shaped body on a non-controller
-                    // action fails here.
-                    var actionDescriptor = context.ActionDescriptor as ControllerActionDescriptor;
-                    var returnType = actionDescriptor.MethodInfo.ReturnType;
-                    type = returnType;
+                    // Route data, or a body with no action parameter to bind, has no declared type:
+                    // it is read as plain JSON, never as the action's return type.
+                    type = typeof(object);
                 }
 
                 return JsonSerializer.Deserialize(json, type, Constant.WebApiSerializerOptions);
@@ -526,10 +521,10 @@ namespace Microsoft.AspNetCore.Mvc
                 var str = json.ToString();
                 if ((str.StartsWith("{") && str.EndsWith("}")) || (str.StartsWith("[") && str.EndsWith("]")))
                 {
-                    var actionDescriptor = context.ActionDescriptor as ControllerActionDescriptor;
-                    // A captured JSON string is converted back to the action's declared return
-                    // type.
-                    json = JsonSerializer.Deserialize(str, actionDescriptor.MethodInfo.ReturnType, Constant.WebApiSerializerOptions);
+                    // A captured JSON string is the written reply (an envelope, or an action
+                    // result's content), not the action's declared return type, so it is read as
+                    // plain JSON.
+                    json = JsonSerializer.Deserialize<object>(str, Constant.WebApiSerializerOptions);
                 }
             }
 

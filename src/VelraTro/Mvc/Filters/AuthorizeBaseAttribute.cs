@@ -110,7 +110,7 @@ namespace VelraTro.Mvc.Filters
                         // Only the first product token of the User-Agent is compared, by name and
                         // ignoring case; versions are ignored, so "MyApp/2.0 extra" matches an
                         // allowed "myapp/1.0".
-                        if (!ProductInfoHeaderValue.TryParse(currentUserAgent.Trim(), out var currentUa) || currentUa?.Product == null)
+                        if (!ProductInfoHeaderValue.TryParse(currentUserAgent.Trim().Split(' ')[0], out var currentUa) || currentUa?.Product == null)
                             success = false;
                         else if (!allowUserAgent.Exists(ua => ua.Product != null && ua.Product.Name.Equals(currentUa.Product.Name, StringComparison.OrdinalIgnoreCase)))
                             success = false;
@@ -272,12 +272,12 @@ namespace VelraTro.Mvc.Filters
 
                     if (filter is AuthorizeFilter authorizeFilter)
                     {
+                        // A filter made from a policy name or authorize data has no Policy; its
+                        // provider builds it from that data, for this filter and the others alike.
                         if (builder == null)
-                            builder = new AuthorizationPolicyBuilder(policy);
+                            builder = new AuthorizationPolicyBuilder(policy ?? await AuthorizationPolicy.CombineAsync(PolicyProvider, AuthorizeData));
 
-                        // The builder starts from this filter's policy, so a null here works only
-                        // if at least one other policy is set.
-                        builder.Combine(authorizeFilter.Policy);
+                        builder.Combine(authorizeFilter.Policy ?? await AuthorizationPolicy.CombineAsync(authorizeFilter.PolicyProvider, authorizeFilter.AuthorizeData));
                     }
                 }
 

@@ -92,8 +92,8 @@ namespace VelraTro.Mvc.Logger
         }
 
         /// <summary>
-        /// Both default to construction time. The base InitAsync replaces BeginTime with the stored
-        /// request start and sets EndTime when it finishes.
+        /// Both default to construction time. InitAsync replaces BeginTime with the stored request
+        /// start and sets EndTime when it finishes.
         /// </summary>
         public System.DateTime BeginTime { get; set; } = System.DateTime.Now;
         public System.DateTime EndTime { get; set; } = System.DateTime.Now;
@@ -142,7 +142,8 @@ namespace VelraTro.Mvc.Logger
 
         public override string ToString()
         {
-            _ = InitAsync();
+            // Waits for InitAsync, as ToStringAsync does, so every field is filled before serializing.
+            InitAsync().GetAwaiter().GetResult();
 
             return JsonSerializer.Serialize(this, _jsonSerializerOptions);
         }
@@ -191,8 +192,9 @@ namespace VelraTro.Mvc.Logger
                 };
 
                 Host = _request.Url()?.Host;
-                // IPv4-mapped IPv6 addresses are logged in dotted IPv4 form.
-                IP = _request.RemoteIpAddress()?.MapToIPv4()?.ToString();
+                // IPv4-mapped IPv6 addresses are logged in dotted IPv4 form, other addresses as they are.
+                var _ip = _request.RemoteIpAddress();
+                IP = (_ip is { IsIPv4MappedToIPv6: true } ? _ip.MapToIPv4() : _ip)?.ToString();
 
                 if (_request.GetAuthentication() is { } _auth)
                 {
@@ -204,7 +206,7 @@ namespace VelraTro.Mvc.Logger
 
             Response = new ResponseInfo
             {
-                StatusCode = (System.Net.HttpStatusCode)ActionContext.HttpContext.Response.StatusCode,
+                StatusCode = (System.Net.HttpStatusCode)(_response?.StatusCode ?? 0),
             };
             if (_response is { })
             {
@@ -225,7 +227,10 @@ namespace VelraTro.Mvc.Logger
                 UserId = _identity.GetUserId();
             }
 
-            Request.Data = await ActionContext.RequestDataAsync().ConfigureAwait(false);
+            if (Request is { })
+            {
+                Request.Data = await ActionContext.RequestDataAsync().ConfigureAwait(false);
+            }
             Response.Result = ActionContext.Result();
             // Set last, so the elapsed time includes reading the request data.
             EndTime = System.DateTime.Now;
@@ -247,6 +252,11 @@ namespace VelraTro.Mvc.Logger
 
         protected override async Task InitAsync()
         {
+            if (_context?.Items[nameof(BeginTime)] is { } _time_0)
+            {
+                BeginTime = _time_0.ToDateTime();
+            }
+
             var _request = _context?.Request;
             var _response = _context?.Response;
 
@@ -260,7 +270,8 @@ namespace VelraTro.Mvc.Logger
                 };
 
                 Host = _request.Url()?.Host;
-                IP = _request.RemoteIpAddress()?.MapToIPv4()?.ToString();
+                var _ip = _request.RemoteIpAddress();
+                IP = (_ip is { IsIPv4MappedToIPv6: true } ? _ip.MapToIPv4() : _ip)?.ToString();
 
                 if (_request.GetAuthentication() is { } _auth)
                 {
@@ -285,6 +296,7 @@ namespace VelraTro.Mvc.Logger
 
             Request.Data = await _context.RequestDataAsync<TRequest>().ConfigureAwait(false);
             Response.Result = _context.Result<TResponse>();
+            EndTime = System.DateTime.Now;
         }
     }
 }

@@ -8,6 +8,7 @@ namespace VelraTro.WebApi.Filters
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Logging;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
@@ -25,10 +26,10 @@ namespace VelraTro.WebApi.Filters
         #region Private Fields
 
         /// <summary>
-        /// Caches, per action display name, the filter instance chosen to record. It is a static,
-        /// unsynchronized Dictionary shared by concurrent requests.
+        /// Caches, per action display name, the filter instance chosen to record. It is static and
+        /// shared by concurrent requests, so it is a ConcurrentDictionary.
         /// </summary>
-        private static readonly Dictionary<string, IFilterMetadata> _dic = new Dictionary<string, IFilterMetadata>();
+        private static readonly ConcurrentDictionary<string, IFilterMetadata> _dic = new ConcurrentDictionary<string, IFilterMetadata>();
         private const string DiagnosticsMessageName = "DiagnosticData";
 
         #endregion Private Fields

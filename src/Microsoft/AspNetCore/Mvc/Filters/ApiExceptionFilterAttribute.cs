@@ -35,8 +35,8 @@ namespace Microsoft.AspNetCore.Mvc.Filters
 
             context.ExceptionHandled = true;
 
-            // When no logger is found the error is not logged; the slow-step log further down uses
-            // the same logger.
+            // When no logger is found the error is not logged, and neither is the slow step further
+            // down, which uses the same logger.
             var logger = context.GetLogger();
             if (logger != null)
             {
@@ -57,7 +57,7 @@ namespace Microsoft.AspNetCore.Mvc.Filters
             stopWatch.Stop();
             if (stopWatch.ElapsedMilliseconds > 10)
             {
-                logger.LogInformation("ApiExceptionFilterAttribute->OnException，耗时:{elapsed}毫秒", stopWatch.ElapsedMilliseconds);
+                logger?.LogInformation("ApiExceptionFilterAttribute->OnException，耗时:{elapsed}毫秒", stopWatch.ElapsedMilliseconds);
             }
         }
 
