@@ -21,8 +21,8 @@ namespace Microsoft.AspNetCore.Builder
     {
         /// <summary>
         /// Pipeline order matters: localization, routing, CORS, authentication, authorization,
-        /// custom middleware, Swagger, the caller's routes, endpoints. CORS and authorization need the endpoint chosen
-        /// by routing, and custom middleware runs after the user is known.
+        /// custom middleware, Swagger, the caller's routes, endpoints. CORS and authorization need
+        /// the endpoint chosen by routing, and custom middleware runs after the user is known.
         /// </summary>
         public static IApplicationBuilder UseWebApi(this IApplicationBuilder app, Action<IRouteBuilder> configureRoutes, bool isMvc, bool enableProductionSwagger = false, Action<IApplicationBuilder> addMiddleware = null, bool enableCors = false)
         {
