@@ -13,11 +13,14 @@ namespace System
         /// </summary>
         public static bool IsMatch(this IPAddress address, string rules)
         {
-            static IPAddress Normalize(IPAddress ip) => ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
-
-            var current = Normalize(address);
+            var current = address.Normalize();
             return rules.Split(RuleSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Any(rule => rule.Contains('/') ? IPNetwork.Parse(rule).Contains(current) : Normalize(IPAddress.Parse(rule)).Equals(current));
+                .Any(rule => rule.Contains('/') ? IPNetwork.Parse(rule).Contains(current) : IPAddress.Parse(rule).Normalize().Equals(current));
         }
+
+        /// <summary>
+        /// An IPv4-mapped IPv6 address as IPv4; any other address as it is.
+        /// </summary>
+        internal static IPAddress Normalize(this IPAddress ip) => ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
     }
 }

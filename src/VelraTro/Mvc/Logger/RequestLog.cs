@@ -193,8 +193,7 @@ namespace VelraTro.Mvc.Logger
 
                 Host = _request.Url()?.Host;
                 // IPv4-mapped IPv6 addresses are logged in dotted IPv4 form, other addresses as they are.
-                var _ip = _request.RemoteIpAddress();
-                IP = (_ip is { IsIPv4MappedToIPv6: true } ? _ip.MapToIPv4() : _ip)?.ToString();
+                IP = _request.RemoteIpAddress()?.Normalize()?.ToString();
 
                 if (_request.GetAuthentication() is { } _auth)
                 {
@@ -270,8 +269,7 @@ namespace VelraTro.Mvc.Logger
                 };
 
                 Host = _request.Url()?.Host;
-                var _ip = _request.RemoteIpAddress();
-                IP = (_ip is { IsIPv4MappedToIPv6: true } ? _ip.MapToIPv4() : _ip)?.ToString();
+                IP = _request.RemoteIpAddress()?.Normalize()?.ToString();
 
                 if (_request.GetAuthentication() is { } _auth)
                 {
