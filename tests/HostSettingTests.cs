@@ -1,7 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using VelraTro.Model;
-using static VelraTro.Tests.JobTests;
+using static VelraTro.Tests.ExampleTests;
 
 namespace VelraTro.Tests
 {
@@ -11,7 +11,7 @@ namespace VelraTro.Tests
     public class HostSettingTests
     {
         [Fact]
-        public async Task Job05And06_CookieSignInAuthenticatesAndAnonymousPagesAreRedirectedToLoginPath()
+        public async Task CookieSignInAuthenticatesAndAnonymousPagesAreRedirectedToLoginPath()
         {
             await using var app = await ExampleApp.StartAsync("--Cookie:LoginPath=/index.html", "--Cookie:ExpireTimeSpan=2h");
             var signIn = await app.Client.PostAsync("/api/account/signin?userId=7&accountType=user", null);
@@ -28,7 +28,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job07_AnAddressInTheRuleIsBlockedUnderItsPathOnly()
+        public async Task AnAddressInTheRuleIsBlockedUnderItsPathOnly()
         {
             await using var app = await ExampleApp.StartAsync("--RestrictionAccess:IpAddress=10.0.0.0/8;127.0.0.0/8");
             var blocked = await app.GetJsonAsync("/api/values/int");

@@ -17,12 +17,12 @@ using VelraTro.IpGeoLocation;
 using VelraTro.Model;
 using VelraTro.Mvc.Filters;
 using VelraTro.Mvc.Middlewares;
-using static VelraTro.Tests.JobTests;
+using static VelraTro.Tests.ExampleTests;
 
 namespace VelraTro.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on, reached through the running example.
+    /// The rules the example's features rest on, reached through the running example.
     /// </summary>
     public class HostRuleTests : IClassFixture<DevelopmentApp>
     {
@@ -88,7 +88,7 @@ namespace VelraTro.Tests
     }
 
     /// <summary>
-    /// The rules the jobs rest on, called directly.
+    /// The rules the example's features rest on, called directly.
     /// </summary>
     public class UnitRuleTests
     {

@@ -25,13 +25,13 @@ namespace VelraTro.Tests
     }
 
     /// <summary>
-    /// One test per job of the example, run as the README starts it (Development).
+    /// One test per feature of the example, run as the README starts it (Development).
     /// </summary>
-    public class JobTests : IClassFixture<DevelopmentApp>
+    public class ExampleTests : IClassFixture<DevelopmentApp>
     {
         private readonly ExampleApp _app;
 
-        public JobTests(DevelopmentApp fixture) => _app = fixture.App;
+        public ExampleTests(DevelopmentApp fixture) => _app = fixture.App;
 
         internal static string Message(JsonElement reply) => reply.GetProperty("message").GetString();
 
@@ -41,7 +41,7 @@ namespace VelraTro.Tests
             (await _app.PostJsonAsync($"/api/account/token?userId={userId}&accountType={accountType}")).GetProperty("data").GetProperty("accessToken").GetString();
 
         [Fact]
-        public async Task Job01_StartPrintsTheBannerServesDefaultFilesAndAllowsAnyOrigin()
+        public async Task StartPrintsTheBannerServesDefaultFilesAndAllowsAnyOrigin()
         {
             var console = Console.Out;
             var writer = new StringWriter();
@@ -75,7 +75,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job02_PlainResultsComeBackInTheEnvelope()
+        public async Task PlainResultsComeBackInTheEnvelope()
         {
             var number = await _app.GetJsonAsync("/api/values/int");
             Assert.Equal(0, ErrorCode(number));
@@ -95,7 +95,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job03_ExceptionsBecomeFailureEnvelopesInsideAndOutsideMvc()
+        public async Task ExceptionsBecomeFailureEnvelopesInsideAndOutsideMvc()
         {
             var business = await _app.GetJsonAsync("/api/values/error?kind=business");
             Assert.Equal((ApiResult.FailureCode, "余额不足"), (ErrorCode(business), Message(business)));
@@ -108,7 +108,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job04_InvalidInputGivesOneParameterErrorPerField()
+        public async Task InvalidInputGivesOneParameterErrorPerField()
         {
             var reply = await _app.PostJsonAsync("/api/values/model", "{\"age\":500}");
             Assert.Equal(ApiResult.InvalidCode, ErrorCode(reply));
@@ -119,7 +119,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job05_AuthorizationRefusesAnonymousAgentAndAccountType()
+        public async Task AuthorizationRefusesAnonymousAgentAndAccountType()
         {
             Assert.Equal("未登录，请登录后再使用", Message(await _app.GetJsonAsync("/api/account/me")));
             Assert.Equal(0, ErrorCode(await _app.GetJsonAsync("/api/account/local", ("User-Agent", "curl/8.0"))));
@@ -137,7 +137,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job06_BearerTokenAuthenticatesLaterCallsUntilAlteredOrExpired()
+        public async Task BearerTokenAuthenticatesLaterCallsUntilAlteredOrExpired()
         {
             var token = await TokenAsync("42", "user");
             var me = (await _app.GetJsonAsync("/api/account/me?page=3", ("Authorization", "Bearer " + token), ("Referer", "http://client.test/page"))).GetProperty("data");
@@ -157,7 +157,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job08_RequestLogMasksSecretsAndUseDatabaseFillsTheDataAccessContext()
+        public async Task RequestLogMasksSecretsAndUseDatabaseFillsTheDataAccessContext()
         {
             var token = await TokenAsync("42", "user");
             var reply = await _app.GetJsonAsync("/api/values/database", ("Authorization", "Bearer " + token), ("Cookie", "session=secret-cookie"));
@@ -186,7 +186,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job09_DiagnosticDataIsPublished()
+        public async Task DiagnosticDataIsPublished()
         {
             await _app.GetJsonAsync("/api/values/diagnostic/7");
             await _app.SeenAsync("/api/values/diagnostic/7");
@@ -196,14 +196,14 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job10_InterfaceMethodWithInterceptorIsCalledThroughDefaultInterceptor()
+        public async Task InterfaceMethodWithInterceptorIsCalledThroughDefaultInterceptor()
         {
             Assert.Equal("你好，a", (await _app.GetJsonAsync("/api/values/greet?name=a")).GetProperty("data").GetProperty("value").GetString());
             Assert.Contains(_app.Logs, line => line.Contains("DefaultInterceptor: Example.Services.Greeter.Greet，耗时"));
         }
 
         [Fact]
-        public async Task Job11_RequestCultureSetsTheTextsAndSwaggerIsServed()
+        public async Task RequestCultureSetsTheTextsAndSwaggerIsServed()
         {
             Assert.Equal("Request succeeded!", Message(await _app.GetJsonAsync("/api/values/int", ("Accept-Language", "en"))));
             Assert.Equal("请求成功！", Message(await _app.GetJsonAsync("/api/values/int", ("Accept-Language", "zh-CN"))));
@@ -211,7 +211,7 @@ namespace VelraTro.Tests
         }
 
         [Fact]
-        public async Task Job12_RequestHelpersAndTheRequestLogsData()
+        public async Task RequestHelpersAndTheRequestLogsData()
         {
             var reply = await _app.Client.PostAsync("/test/helpers", new StringContent("{\"text\":\"hello\"}", Encoding.UTF8, "application/json"));
             var data = (await ExampleApp.ReadJsonAsync(reply)).GetProperty("data");
