@@ -1,7 +1,6 @@
 namespace VelraTro.Mvc
 {
     using VelraTro.Common;
-    using VelraTro.IdentityModel.Tokens;
     using VelraTro.Model;
     using Microsoft.AspNetCore.Authentication;
     using Microsoft.AspNetCore.Http;
@@ -111,7 +110,7 @@ namespace VelraTro.Mvc
             ticket.Properties.IssuedUtc = now;
             ticket.Properties.ExpiresUtc = tod;
 
-            var tk = ((ISecurityTokenGenerate)SecurityToken).WriteToken(ticket);
+            var tk = SecurityToken.WriteToken(ticket);
             if (!string.IsNullOrWhiteSpace(tk))
             {
                 result = new TTokenResponse

@@ -20,7 +20,7 @@ namespace VelraTro.AspNetCore.Mvc
         {
             if (value is null)
             {
-                return ApiResult.SucceedResult((string)L.Get("Not_Data_Message", "暂无相关数据"));
+                return ApiResult.SucceedResult(L.Get("Not_Data_Message", "暂无相关数据"));
             }
 
             var type = value.GetType();

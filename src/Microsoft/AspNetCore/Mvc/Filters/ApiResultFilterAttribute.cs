@@ -39,7 +39,7 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                 // message.
                 if (string.IsNullOrWhiteSpace(errorMessage))
                 {
-                    errorMessage = (string)L.Get("Request_Parameter_Failed", "请求参数验证不通过");
+                    errorMessage = L.Get("Request_Parameter_Failed", "请求参数验证不通过");
                 }
 
                 ApiResult failureResult = null;

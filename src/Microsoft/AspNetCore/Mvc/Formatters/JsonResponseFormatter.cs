@@ -142,7 +142,7 @@ namespace Microsoft.AspNetCore.Mvc.Formatters
             // 处理分页数据为空的 ActionResult
             if (context.Object is IPagedList pagedList && pagedList.TotalItemCount <= 0)
             {
-                return ApiResult.SucceedResult((string)L.Get("Not_Data_Message", "暂无相关数据"), context.Object);
+                return ApiResult.SucceedResult(L.Get("Not_Data_Message", "暂无相关数据"), context.Object);
             }
 
             // 处理 ApiResult 和数据结果
@@ -173,9 +173,9 @@ namespace Microsoft.AspNetCore.Mvc.Formatters
                     return ApiResult.FailureResult<ValueResponse<bool>>();
 
                 if (objectType == typeof(ValidationProblemDetails))
-                    return ApiResult.InvalidResult((string)L.Get("Request_Parameter_Failed", "请求参数验证不通过"));
+                    return ApiResult.InvalidResult(L.Get("Request_Parameter_Failed", "请求参数验证不通过"));
 
-                var notDataMessage = (string)L.Get("Not_Data_Message", "暂无相关数据");
+                var notDataMessage = L.Get("Not_Data_Message", "暂无相关数据");
 
                 // Value types, strings and the date/time types are wrapped as { value = ... }, so
                 // a null int becomes { value: 0 } and a null string becomes { value: null }.
