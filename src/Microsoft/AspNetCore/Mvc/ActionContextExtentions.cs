@@ -1,4 +1,5 @@
 using VelraTro.Json;
+using VelraTro.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
@@ -491,7 +492,7 @@ namespace Microsoft.AspNetCore.Mvc
             {
                 // A result stored earlier in HttpContext.Items under this key is preferred over
                 // reading the response body.
-                context?.HttpContext?.Items.TryGetValue("VelraTro.WebApi.Response.Result", out json);
+                context?.HttpContext?.Items.TryGetValue(MvcConstant.ResponseResultKey, out json);
                 if (json is null)
                 {
                     if ((context?.HttpContext?.Response?.Body) is not null)
@@ -543,7 +544,7 @@ namespace Microsoft.AspNetCore.Mvc
             object json = null;
             try
             {
-                context?.Items.TryGetValue("VelraTro.WebApi.Response.Result", out json);
+                context?.Items.TryGetValue(MvcConstant.ResponseResultKey, out json);
                 if (json is null)
                 {
                     if ((context.Response?.Body) is not null)

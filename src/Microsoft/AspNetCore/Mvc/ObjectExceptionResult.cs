@@ -19,7 +19,7 @@ namespace Microsoft.AspNetCore.Mvc
             Exception = ex;
             // Always HTTP 200; clients must read the failure or unauthorized state from the
             // ApiResult body, not the status code.
-            StatusCode = 200;
+            StatusCode = StatusCodes.Status200OK;
         }
 
         private static object GetObjectValue(HttpContext context, Exception ex)

@@ -99,7 +99,7 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                 {
                     Content = JsonSerializer.Serialize(result, Constant.WebApiSerializerOptions),
                     ContentType = "application/json",
-                    StatusCode = 200
+                    StatusCode = StatusCodes.Status200OK
                 };
 
                 stopWatch.Stop();

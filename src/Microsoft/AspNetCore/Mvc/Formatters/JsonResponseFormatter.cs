@@ -67,7 +67,7 @@ namespace Microsoft.AspNetCore.Mvc.Formatters
             {
                 // Stores the payload under the same Items key as the regular path, so later
                 // readers find the response under one key.
-                context.HttpContext.Items["VelraTro.WebApi.Response.Result"] = actionResultValue;
+                context.HttpContext.Items[MvcConstant.ResponseResultKey] = actionResultValue;
             }
 
             return base.WriteAsync(context);
@@ -96,7 +96,7 @@ namespace Microsoft.AspNetCore.Mvc.Formatters
 
                 // Falls back to the raw object only when no envelope was built, so the Items entry
                 // is never set to null while an object exists.
-                httpContext.Items["VelraTro.WebApi.Response.Result"] = result ?? context.Object;
+                httpContext.Items[MvcConstant.ResponseResultKey] = result ?? context.Object;
 
                 // Marks the data access context as failed for any unsuccessful envelope, even when
                 // no exception was thrown.
@@ -201,7 +201,7 @@ namespace Microsoft.AspNetCore.Mvc.Formatters
                 // Other types get a typed ApiResult<T> with ErrorCode 0 and no data, so the
                 // envelope's generic type matches the declared return type.
                 var instance = (ApiResult)Activator.CreateInstance(typeof(ApiResult<>).MakeGenericType(objectType));
-                instance.ErrorCode = 0;
+                instance.ErrorCode = ApiResult.SucceedCode;
                 instance.Message = notDataMessage;
                 return instance;
             }
