@@ -29,8 +29,8 @@ namespace VelraTro.Mvc
         /// </summary>
         public HttpServiceContext(IServiceProvider provider) : base(provider)
         {
-            var httpContext = provider.GetService<IHttpContextAccessor>();
-            _context = httpContext?.HttpContext;
+            var httpContextAccessor = provider.GetService<IHttpContextAccessor>();
+            _context = httpContextAccessor?.HttpContext;
             _request = _context?.Request;
         }
 
@@ -89,11 +89,10 @@ namespace VelraTro.Mvc
         public override TTokenResponse GetToken<TTokenResponse>(ClaimsIdentity identity, AuthenticationProperties properties, Func<string, string> refreshTokenFunction = null)
         {
             TTokenResponse result = default;
-            var sc = new SystemClock();
-            var now = sc.UtcNow;
+            var now = new SystemClock().UtcNow;
             // With the 14-day default, ExpiresIn is 1209600 seconds.
-            var exp = AccessTokenExpireTimeSpan;
-            var tod = now.Add(exp);
+            var lifetime = AccessTokenExpireTimeSpan;
+            var expires = now.Add(lifetime);
 
             AuthenticationTicket ticket;
             if (properties != null)
@@ -108,18 +107,18 @@ namespace VelraTro.Mvc
             // These values overwrite any IssuedUtc or ExpiresUtc passed in properties, so callers
             // cannot set their own lifetime.
             ticket.Properties.IssuedUtc = now;
-            ticket.Properties.ExpiresUtc = tod;
+            ticket.Properties.ExpiresUtc = expires;
 
-            var tk = SecurityToken.WriteToken(ticket);
-            if (!string.IsNullOrWhiteSpace(tk))
+            var token = SecurityToken.WriteToken(ticket);
+            if (!string.IsNullOrWhiteSpace(token))
             {
                 result = new TTokenResponse
                 {
-                    AccessToken = tk,
+                    AccessToken = token,
                     TokenType = BearerAuthenticationScheme,
-                    ExpiresIn = (long)exp.TotalSeconds,
+                    ExpiresIn = (long)lifetime.TotalSeconds,
                     Issued = now.DateTime,
-                    Expires = tod.DateTime,
+                    Expires = expires.DateTime,
                     RefreshToken = refreshTokenFunction?.Invoke(identity.GetUserId())
                 };
             }

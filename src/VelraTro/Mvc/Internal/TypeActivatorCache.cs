@@ -9,7 +9,7 @@ namespace VelraTro.Mvc.Internal
 {
     internal interface ITypeActivatorCache
     {
-        TInstance CreateInstance<TInstance>(IServiceProvider serviceProvider, Type optionType);
+        TInstance CreateInstance<TInstance>(IServiceProvider serviceProvider, Type implementationType);
     }
 
     internal class TypeActivatorCache : ITypeActivatorCache

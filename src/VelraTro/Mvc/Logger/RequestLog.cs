@@ -173,9 +173,9 @@ namespace VelraTro.Mvc.Logger
         {
             // Uses the start time the controller handler stored in Items under this name. When it
             // is absent, BeginTime keeps its construction time.
-            if (ActionContext?.HttpContext?.Items[nameof(BeginTime)] is { } _time_0)
+            if (ActionContext?.HttpContext?.Items[nameof(BeginTime)] is { } _beginTime)
             {
-                BeginTime = _time_0.ToDateTime();
+                BeginTime = _beginTime.ToDateTime();
             }
 
             var _request = ActionContext?.HttpContext?.Request;
@@ -251,9 +251,9 @@ namespace VelraTro.Mvc.Logger
 
         protected override async Task InitAsync()
         {
-            if (_context?.Items[nameof(BeginTime)] is { } _time_0)
+            if (_context?.Items[nameof(BeginTime)] is { } _beginTime)
             {
-                BeginTime = _time_0.ToDateTime();
+                BeginTime = _beginTime.ToDateTime();
             }
 
             var _request = _context?.Request;

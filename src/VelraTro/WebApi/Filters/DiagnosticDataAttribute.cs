@@ -29,7 +29,7 @@ namespace VelraTro.WebApi.Filters
         /// Caches, per action display name, the filter instance chosen to record. It is static and
         /// shared by concurrent requests, so it is a ConcurrentDictionary.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, IFilterMetadata> _dic = new ConcurrentDictionary<string, IFilterMetadata>();
+        private static readonly ConcurrentDictionary<string, IFilterMetadata> _recordingFilters = new ConcurrentDictionary<string, IFilterMetadata>();
         private const string DiagnosticsMessageName = "DiagnosticData";
 
         #endregion Private Fields
@@ -91,7 +91,7 @@ namespace VelraTro.WebApi.Filters
 
                 // A missing or unparsable setting leaves enableGlobal false, so diagnostics are
                 // off unless "Diagnostics:Enable" is explicitly true.
-                var result = bool.TryParse(service.GetRequiredService<IConfiguration>()["Diagnostics:Enable"], out var enableGlobal);
+                bool.TryParse(service.GetRequiredService<IConfiguration>()["Diagnostics:Enable"], out var enableGlobal);
                 if (!enableGlobal || !Enable)
                 {
                     await next().ConfigureAwait(false);
@@ -102,7 +102,7 @@ namespace VelraTro.WebApi.Filters
                 // Two keys are involved when two instances apply to one action. The highest-scope
                 // one, which is the action level over the controller level, records; the others
                 // just pass through.
-                if (_dic.TryGetValue(context.ActionDescriptor.DisplayName, out var value))
+                if (_recordingFilters.TryGetValue(context.ActionDescriptor.DisplayName, out var value))
                 {
                     if (!ReferenceEquals(value, this))
                     {
@@ -114,7 +114,7 @@ namespace VelraTro.WebApi.Filters
                     // First() cannot throw here, because this instance is itself among the
                     // action's filters.
                     var filter = context.ActionDescriptor.FilterDescriptors.Where(e => e.Filter is DiagnosticDataAttribute).OrderByDescending(e => e.Scope).First();
-                    _dic[context.ActionDescriptor.DisplayName] = filter.Filter;
+                    _recordingFilters[context.ActionDescriptor.DisplayName] = filter.Filter;
                     if (!ReferenceEquals(filter.Filter, this))
                     {
                         target = false;
@@ -208,7 +208,7 @@ namespace VelraTro.WebApi.Filters
             {
                 // A missing or non-numeric NameIdentifier claim leaves PersonnelId at 0, the same
                 // value as for anonymous callers.
-                var result = long.TryParse(httpContext.User.FindFirstValue(ClaimTypes.NameIdentifier), out var personnelId);
+                long.TryParse(httpContext.User.FindFirstValue(ClaimTypes.NameIdentifier), out var personnelId);
                 diagnostics.PersonnelId = personnelId;
             }
             else

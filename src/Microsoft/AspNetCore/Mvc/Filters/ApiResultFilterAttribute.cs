@@ -33,7 +33,6 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                 // 获取宿主环境
                 var env = context.HttpContext.GetRequiredService<IWebHostEnvironment>();
 
-                var apiResult = requestObjectResult;
                 var errorMessage = context.GetErrorMessage();
                 // Uses the localized generic validation message when the context gives no error
                 // message.
@@ -45,9 +44,8 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                 ApiResult failureResult = null;
                 // SerializableError values are cast to string[], so each entry's value must be a
                 // string array.
-                if (apiResult.Value is SerializableError serializableError)
+                if (requestObjectResult.Value is SerializableError serializableError)
                 {
-                    var msg = errorMessage;
                     var modelState = new System.Collections.Generic.List<ParameterError>();
                     // Each model-state key becomes one ParameterError holding all messages for
                     // that key, in their original order.
@@ -60,7 +58,7 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                         return error;
                     }));
 
-                    failureResult = ApiResult.InvalidResult(msg, modelState);
+                    failureResult = ApiResult.InvalidResult(errorMessage, modelState);
                     if (!env.IsProduction() && !env.IsEnvironment("Preview"))
                     {
                         failureResult.CurrentUri = context.HttpContext.Request.Url().AbsolutePath;
@@ -68,9 +66,8 @@ namespace Microsoft.AspNetCore.Mvc.Filters
 
                     result = failureResult;
                 }
-                else if (apiResult.Value is ValidationProblemDetails validationDetails)
+                else if (requestObjectResult.Value is ValidationProblemDetails validationDetails)
                 {
-                    var msg = errorMessage;
                     var modelState = new System.Collections.Generic.List<ParameterError>();
                     modelState.AddRange(validationDetails.Errors.Select(item =>
                     {
@@ -81,7 +78,7 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                         return error;
                     }));
 
-                    failureResult = ApiResult.InvalidResult(msg, modelState);
+                    failureResult = ApiResult.InvalidResult(errorMessage, modelState);
                     if (!env.IsProduction() && !env.IsEnvironment("Preview"))
                     {
                         failureResult.CurrentUri = context.HttpContext.Request.Url().AbsolutePath;
@@ -91,8 +88,8 @@ namespace Microsoft.AspNetCore.Mvc.Filters
                 }
                 else
                 {
-                    context.GetLogger().LogDebug($"{nameof(ApiResultFilterAttribute)}->{nameof(OnResultExecuting)}：type:{apiResult.Value.GetType()},value:{apiResult.Value.ToString(SerializerFormat.Json)}");
-                    result = apiResult.Value;
+                    context.GetLogger().LogDebug($"{nameof(ApiResultFilterAttribute)}->{nameof(OnResultExecuting)}：type:{requestObjectResult.Value.GetType()},value:{requestObjectResult.Value.ToString(SerializerFormat.Json)}");
+                    result = requestObjectResult.Value;
                 }
 
                 context.Result = new ContentResult()
