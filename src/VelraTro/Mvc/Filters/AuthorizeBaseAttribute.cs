@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 
 namespace VelraTro.Mvc.Filters
 {
@@ -259,30 +258,28 @@ namespace VelraTro.Mvc.Filters
 
             // Combining is always on: only the filter chosen as effective evaluates; it merges
             // the policies of every other AuthorizeFilter in the pipeline into its own.
+            if (!context.IsEffectivePolicy<AuthorizeFilter>(this))
+                return null;
+
+            // Combine all authorize filters into single effective policy that's only used by this filter.
+            AuthorizationPolicyBuilder builder = null;
+            foreach (var filter in context.Filters)
             {
-                if (!context.IsEffectivePolicy<AuthorizeFilter>(this))
-                    return null;
+                if (filter == this)
+                    continue;
 
-                // Combine all authorize filters into single effective policy that's only used by this filter.
-                AuthorizationPolicyBuilder builder = null;
-                foreach (var filter in context.Filters)
+                if (filter is AuthorizeFilter authorizeFilter)
                 {
-                    if (filter == this)
-                        continue;
+                    // A filter made from a policy name or authorize data has no Policy; its
+                    // provider builds it from that data, for this filter and the others alike.
+                    if (builder == null)
+                        builder = new AuthorizationPolicyBuilder(policy ?? await AuthorizationPolicy.CombineAsync(PolicyProvider, AuthorizeData));
 
-                    if (filter is AuthorizeFilter authorizeFilter)
-                    {
-                        // A filter made from a policy name or authorize data has no Policy; its
-                        // provider builds it from that data, for this filter and the others alike.
-                        if (builder == null)
-                            builder = new AuthorizationPolicyBuilder(policy ?? await AuthorizationPolicy.CombineAsync(PolicyProvider, AuthorizeData));
-
-                        builder.Combine(authorizeFilter.Policy ?? await AuthorizationPolicy.CombineAsync(authorizeFilter.PolicyProvider, authorizeFilter.AuthorizeData));
-                    }
+                    builder.Combine(authorizeFilter.Policy ?? await AuthorizationPolicy.CombineAsync(authorizeFilter.PolicyProvider, authorizeFilter.AuthorizeData));
                 }
-
-                policy = builder?.Build() ?? policy;
             }
+
+            policy = builder?.Build() ?? policy;
 
             if (policy == null)
             {
